@@ -129,7 +129,7 @@ public sealed class HttpManager
             Buffer.BlockCopy(packBytes,0,head.bytes,8,packBytes.Length);
             bufSize = packBytes.Length;
         }
-        else
+        else if (data != null)//没有数据时只发包头
         {
             Debug.LogError("SocketManager.SendPack.attention!!!!!!the type of data is not correct, the user can not to receve message.~~~packlx:" + head.packlx + "#cmd:" + head.cmdNum +
                     "#submitTime:" + head.submitTime + "#code:" + head.code + "#flag:" + head.flag + "  is not find ,please set~~~~error:",null);

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Game.Net;
 using Game.Pack;
-using nativeComDC;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -353,7 +352,7 @@ public class UpdateGame : MonoBehaviour
     {
         get
         {
-            return currpath + "/update";
+            return currpath + "/update/";
         }
     }
     public string GetBootDownPath(string ver)
