@@ -43,7 +43,7 @@ namespace UnityEngine
                 }
                 catch (Exception ex)
                 {
-                    Debug.Write(ex.GetType().Name + ": " + ex.Message, LogType.Exception, ex.StackTrace);
+                    Debug.LogException(ex);
                     break;
                 }
                 if (top.Current is IEnumerator nested)
@@ -172,8 +172,7 @@ namespace UnityEngine
                 }
                 catch (TargetInvocationException ex)
                 {
-                    Exception inner = ex.InnerException;
-                    Debug.Write(inner.GetType().Name + ": " + inner.Message, LogType.Exception, inner.StackTrace);
+                    Debug.LogException(ex.InnerException);
                 }
                 return;
             }

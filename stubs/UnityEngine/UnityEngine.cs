@@ -89,6 +89,12 @@ namespace UnityEngine
             Write(message, LogType.Error, string.Empty);
         }
 
+        /// <summary>An exception that ended a routine or a call: logged, as Unity does, with its stack trace.</summary>
+        internal static void LogException(Exception ex)
+        {
+            Write(ex.GetType().Name + ": " + ex.Message, LogType.Exception, ex.StackTrace);
+        }
+
         internal static void Write(object message, LogType type, string stackTrace)
         {
             string text = message == null ? "Null" : message.ToString();
