@@ -50,7 +50,7 @@ public class Compress
         ms_.Dispose();
         ms_.Close();
         //压缩件
-        string rootPath = dinfo.FullName.Replace(dinfo.Name,string.Empty);
+        string rootPath = dinfo.Parent.FullName;
         Write(rootPath, fs,ref startIdx, ft);
 
         fs.Dispose();

@@ -78,7 +78,8 @@ public sealed class HttpManager
             {
                 if (!item.IsIPv6LinkLocal)
                 {
-                    defaultIP = ipAdds[0].ToString();
+                    defaultIP = item.ToString();
+                    break;
                 }
             }
         }
@@ -177,6 +178,10 @@ public sealed class HttpManager
                     Debug.LogError("请求失败，，服务器关闭请求：" + DateTime.Now);
                 }
                 Debug.LogError("服务器请求失败，错误信息：" + error);
+                if (handle != null)
+                {
+                    handle(head, timeoutTag);
+                }
                 yield break;
             }
             Debug.LogError("服务器请求成功，错误信息：" + error);

@@ -233,7 +233,7 @@ public class UpdateGame : MonoBehaviour
             {
                 if (File.Exists(bootdown))
                 {
-                    File.Move(bootdown, bootDownPath);
+                    File.Move(bootdown, bootDownPath, true);
                     bootisExist = true;
                 }
             }
@@ -277,7 +277,7 @@ public class UpdateGame : MonoBehaviour
             {
                 if (File.Exists(gamedown))
                 {
-                    File.Move(gamedown, gameDownTmp);
+                    File.Move(gamedown, gameDownTmp, true);
                     gameisExist = true;
                 }
             }
@@ -312,7 +312,7 @@ public class UpdateGame : MonoBehaviour
                 if (File.Exists(gamedown))
                 {
                     string dllpath = GetDllPath(System.Diagnostics.Process.GetCurrentProcess());
-                    File.Move(gamedown, dllpath);
+                    File.Move(gamedown, dllpath, true);
                     gameisExist = true;
                 }
             }
@@ -463,7 +463,10 @@ public class UpdateGame : MonoBehaviour
     {
         System.Diagnostics.Process currPro = System.Diagnostics.Process.GetCurrentProcess();
         string dllpath = GetDllPath(currPro);
-        SaveFile(data, dllpath);
+        if (!SaveFile(data, dllpath))
+        {
+            return;
+        }
         SaveVersion(2, netVersion.Vers[2].ver);
         System.Diagnostics.Process.Start(nowBootPath);
         currPro.Kill();

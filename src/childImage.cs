@@ -89,11 +89,11 @@ public class childImage : Image
             x[i] += pixelAdjustedRect.x;
         }
         float[] uvYs = new float[4];
-        uvYs[0] = 0f;
+        uvYs[0] = vector.x;
         if (fillAmount < num)
         {
-            uvYs[1] = (float)(fillAmount * pixelAdjustedRect.width / 2 / sprite.rect.size.x);
-            uvYs[2] = 1f - uvYs[1];
+            uvYs[1] = vector.x + (float)(fillAmount * pixelAdjustedRect.width / 2 / overrideSprite.rect.size.x) * (vector.z - vector.x);
+            uvYs[2] = vector.z + vector.x - uvYs[1];
         }
         else
         {
@@ -101,12 +101,12 @@ public class childImage : Image
             uvYs[2] = vector2.z;
         }
         uvYs[3] = vector.z;
-        float num4 = 1f;
+        float num4 = vector.w;
         toFill.Clear();
         for (int j = 0; j < 3; j++)
         {
             int num5 = j + 1;
-            AddQuad(toFill, new Vector2(x[j], posYs[0]), new Vector2(x[num5], posYs[1]), color, new Vector2(uvYs[j], 0f), new Vector2(uvYs[num5], num4));
+            AddQuad(toFill, new Vector2(x[j], posYs[0]), new Vector2(x[num5], posYs[1]), color, new Vector2(uvYs[j], vector.y), new Vector2(uvYs[num5], num4));
         }
     }
 }

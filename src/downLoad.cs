@@ -70,11 +70,8 @@ public class downLoad
                 } while (downLoadmaxSize.Equals(0) && count <= 3);
                 if (downLoadmaxSize.Equals(0))
                 {
-                    if (downOver != null)
-                    {
-                        downOver(null);
-                    }
-                    yield break;
+                    idx++;
+                    continue;
                 }
                 while (!request.isDone)
                 {
@@ -85,7 +82,7 @@ public class downLoad
                     Debug.Log("当前进度:" + nowProcess);
                     yield return new WaitForSeconds(0.1f);
                 }
-                if (request.isError)
+                if (request.isError || request.responseCode >= 400)
                 {
                     idx++;
                     Debug.Log(request.error);

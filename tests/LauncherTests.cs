@@ -49,6 +49,17 @@ public class LauncherTests
     }
 
     [Fact]
+    public void J2_NoAnswer_ShowsNetworkFault()
+    {
+        using (Install i = new Install(null, null, null))
+        {
+            i.server.Stop();
+            i.Start();
+            i.WaitFor("网络故障 [1 重试] [2 取消]");
+        }
+    }
+
+    [Fact]
     public void J3_MajorVersionDiffers_SendsToPortalDownload()
     {
         using (Install i = new Install("2.0000", "1.0", "0"))
@@ -69,7 +80,7 @@ public class LauncherTests
             byte[] setup = Encoding.UTF8.GetBytes("setup 1.0010");
             File.WriteAllBytes(System.IO.Path.Combine(i.site, "setup.exe"), setup);
             i.Start();
-            i.WaitFor("正在重新启动");
+            i.WaitFor("正在重新启动"); // the first mirror, on this machine, is down; the second answers 404
             Assert.EndsWith("-> 404", i.Requests[1]);
             Assert.Equal(setup, File.ReadAllBytes(i.Path("setup.exe")));
         }
@@ -129,6 +140,20 @@ public class LauncherTests
     }
 
     [Fact]
+    public void J6_DllAlreadyInUpdateFolder_ReplacesScriptsDllAndStartsGame()
+    {
+        using (Install i = new Install("1.0009", "1.0", "2"))
+        {
+            i.Write("gamever", "1.0009\r\n1.0\r\n1");
+            i.Write("update/Assembly-CSharp.2.dll", "scripts 2");
+            i.Start();
+            i.WaitClosed();
+            Assert.Equal("scripts 2", File.ReadAllText(i.Path("hjha888_Data/Managed/Assembly-CSharp.dll")));
+            Assert.Equal("-popupwindow", File.ReadAllText(i.Path("game.log")).Trim());
+        }
+    }
+
+    [Fact]
     public void J8_GameRunning_AsksToCloseIt_RetryChecksAgain()
     {
         using (Install i = new Install("1.0009", "1.1", "0"))
@@ -152,17 +177,21 @@ public class LauncherTests
         }
     }
 
-    [Fact]
-    public void J9_FileThatCannotBeSaved_ShowsSaveFailed_ExitQuits()
+    [Theory]
+    [InlineData("1.1", "0", "game.tmp", "game.tmp.tmp")]
+    [InlineData("1.0", "2", "Assembly-CSharp.dll", "hjha888_Data/Managed/Assembly-CSharp.dll.tmp")]
+    public void J9_FileThatCannotBeSaved_ShowsSaveFailed_ExitQuits(string game, string dll, string download, string blocked)
     {
-        using (Install i = new Install("1.0009", "1.1", "0"))
+        using (Install i = new Install("1.0009", game, dll))
         {
-            File.WriteAllText(System.IO.Path.Combine(i.site, "game.tmp"), "package");
-            Directory.CreateDirectory(i.Path("game.tmp.tmp")); // a folder stands where the launcher writes
+            i.Write("gamever", "1.0009\r\n1.0\r\n1");
+            File.WriteAllText(System.IO.Path.Combine(i.site, download), "package");
+            Directory.CreateDirectory(i.Path(blocked)); // a folder stands where the launcher writes
             i.Start();
             i.WaitFor("保存失败! [1 退出]");
             i.Type("1");
             i.WaitClosed();
+            Assert.False(File.Exists(i.Path("game.log")));
         }
     }
 
@@ -192,7 +221,7 @@ public class LauncherTests
         public readonly string site = ScriptTests.NewFolder();
         readonly List<string> requests = new List<string>();
         readonly StringBuilder screen = new StringBuilder();
-        readonly HttpListener server;
+        public readonly HttpListener server;
         readonly int port = FreePort();
         Process launcher;
         volatile bool closed;
@@ -203,7 +232,7 @@ public class LauncherTests
             Run("cp", "-a", Setting("PlayerDir"), dir);
             Run("cp", Setting("StubsDir") + "hjha.exe", dir);
             string versions = boot == null ? string.Empty : "{\"Vers\":["
-                + Version(1, boot, "http://mirror1.example/setup." + boot + ".exe", "http://mirror2.example/setup.exe") + ","
+                + Version(1, boot, "http://localhost:" + FreePort() + "/setup.exe", "http://mirror1.example/setup." + boot + ".exe", "http://mirror2.example/setup.exe") + ","
                 + Version(2, game, "http://mirror1.example/game.tmp") + ","
                 + Version(3, dll, "http://mirror1.example/Assembly-CSharp.dll") + "]}";
             File.WriteAllText(System.IO.Path.Combine(site, "versions.json"), versions);
@@ -235,6 +264,7 @@ public class LauncherTests
         {
             ProcessStartInfo start = new ProcessStartInfo(Path("hjha888")) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir };
             start.Environment["http_proxy"] = "http://127.0.0.1:" + port;
+            start.Environment["no_proxy"] = "localhost";
             launcher = Process.Start(start);
             launcher.OutputDataReceived += (sender, e) =>
             {

@@ -25,7 +25,7 @@ public class ScriptTests
     public void J11_PackedFolderUnpacksElsewhere()
     {
         string root = NewFolder();
-        string folder = Path.Combine(root, "gamefiles");
+        string folder = Path.Combine(root, "game", "game"); // its name stands in its path again
         Directory.CreateDirectory(Path.Combine(folder, "data"));
         File.WriteAllText(Path.Combine(folder, "readme.txt"), "readme");
         File.WriteAllBytes(Path.Combine(folder, "data", "level.bin"), new byte[] { 0, 1, 2, 255 });
@@ -33,7 +33,7 @@ public class ScriptTests
 
         string install = Path.Combine(root, "install");
         Directory.CreateDirectory(install);
-        File.Move(Path.Combine(folder, "gamefiles.zip"), Path.Combine(install, "game.tmp"));
+        File.Move(Path.Combine(folder, "game.zip"), Path.Combine(install, "game.tmp"));
         Assert.Empty(Unpack(Path.Combine(install, "game.tmp")));
         Assert.Equal("readme", File.ReadAllText(Path.Combine(install, "readme.txt")));
         Assert.Equal(new byte[] { 0, 1, 2, 255 }, File.ReadAllBytes(Path.Combine(install, "data", "level.bin")));
@@ -77,6 +77,12 @@ public class ScriptTests
         Player.Frame();
         Assert.Equal(new[] { 0f, 10f, 86f, 100f }, Edges(bar.mesh.positions.Select(p => p.x).ToList()));
         Assert.Equal(new[] { 0f, 0.15625f, 0.78125f, 1f }, Edges(bar.mesh.uvs.Select(p => p.x).ToList()));
+
+        bar.sprite = new Sprite(new Vector2(128, 64), new Rect(64, 32, 64, 32), new Vector4(10, 0, 14, 0)); // packed in an atlas
+        bar.fillAmount = 0.05f;
+        Player.Frame();
+        Assert.Equal(new[] { 0.5f, 0.5390625f, 0.9609375f, 1f }, Edges(bar.mesh.uvs.Select(p => p.x).ToList()));
+        Assert.Equal(new[] { 0.5f, 1f }, bar.mesh.uvs.Select(p => p.y).Distinct().OrderBy(y => y));
     }
 
     [Fact]
@@ -116,11 +122,11 @@ public class ScriptTests
         List<Socket> taken = new List<Socket>();
         Task.Run(() => { try { while (true) { taken.Add(silent.AcceptSocket()); } } catch (SocketException) { } });
         proxy.Address = new Uri("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port);
-        bool handled = false;
-        Run(HttpManager.SendPack(new PackHead { packlx = 7 }, 1, (head, text) => handled = true));
+        string handled = null;
+        Run(HttpManager.SendPack(new PackHead { packlx = 7 }, 1, (head, text) => handled = text));
         silent.Stop();
         taken.ForEach(s => s.Dispose());
-        Assert.False(handled);
+        Assert.Equal(HttpManager.timeoutTag, handled);
         Assert.Equal(4, taken.Count);
     }
 

@@ -55,8 +55,8 @@ namespace UnityEngine.Networking
 
     /// <summary>
     /// Send() works in the background: progress and bytes can be read while it runs. A request that outlasts
-    /// its timeout reports error "timeout"; a network fault, a bad URL or a status that is not success
-    /// reports isError with the reason in error.
+    /// its timeout reports error "timeout"; a network fault or a bad URL reports isError (a system error, as in
+    /// the engine) with the reason in error. A status that is not success is in responseCode and error only.
     /// </summary>
     public class UnityWebRequest : IDisposable
     {
@@ -69,6 +69,7 @@ namespace UnityEngine.Networking
         long expected = -1;
         volatile bool done;
         volatile string failure;
+        volatile string httpFailure;
 
         public UnityWebRequest(string url, string method)
         {
@@ -97,13 +98,16 @@ namespace UnityEngine.Networking
 
         public string error
         {
-            get { return failure; }
+            get { return failure ?? httpFailure; }
         }
 
         public bool isError
         {
             get { return failure != null; }
         }
+
+        /// <summary>The answer's HTTP status; 0 before it arrives.</summary>
+        public long responseCode { get; private set; }
 
         public ulong downloadedBytes
         {
@@ -152,6 +156,7 @@ namespace UnityEngine.Networking
                     }
                     using (HttpResponseMessage response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, cancel.Token))
                     {
+                        responseCode = (long)response.StatusCode;
                         Interlocked.Exchange(ref expected, response.Content.Headers.ContentLength ?? -1);
                         MemoryStream body = new MemoryStream();
                         using (Stream stream = await response.Content.ReadAsStreamAsync(cancel.Token))
@@ -170,7 +175,7 @@ namespace UnityEngine.Networking
                         }
                         if (!response.IsSuccessStatusCode)
                         {
-                            failure = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
+                            httpFailure = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                         }
                     }
                 }
