@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 public class childImage : Image
 {
-    protected override void OnPopulateMesh(UnityEngine.UI.VertexHelper toFill)
+    protected override void OnPopulateMesh(VertexHelper toFill)
     {
         base.OnPopulateMesh(toFill);
 
@@ -25,12 +25,12 @@ public class childImage : Image
     {
         for (int i = 0; i <= 1; i++)
         {
-            float num2 = border[i] + border[i + 2];
-            if (rect.size[i] < num2 && num2 != 0f)
+            float combinedBorders = border[i] + border[i + 2];
+            if (rect.size[i] < combinedBorders && combinedBorders != 0f)
             {
-                float num3 = rect.size[i] / num2;
-                border[i] *= num3;
-                border[i + 2] *= num3;
+                float borderScaleRatio = rect.size[i] / combinedBorders;
+                border[i] *= borderScaleRatio;
+                border[i + 2] *= borderScaleRatio;
             }
         }
         return border;
@@ -47,31 +47,31 @@ public class childImage : Image
     }
     private void GenerateSlicedSprite_(VertexHelper toFill)
     {
-        Vector4 vector;
-        Vector4 vector2;
-        Vector4 vector3;
-        Vector4 vector4;
+        Vector4 outerUV;
+        Vector4 innerUV;
+        Vector4 padding;
+        Vector4 border;
         if (overrideSprite != null)
         {
-            vector = UnityEngine.Sprites.DataUtility.GetOuterUV(overrideSprite);
-            vector2 = UnityEngine.Sprites.DataUtility.GetInnerUV(overrideSprite);
-            vector3 = UnityEngine.Sprites.DataUtility.GetPadding(overrideSprite);
-            vector4 = overrideSprite.border;
+            outerUV = UnityEngine.Sprites.DataUtility.GetOuterUV(overrideSprite);
+            innerUV = UnityEngine.Sprites.DataUtility.GetInnerUV(overrideSprite);
+            padding = UnityEngine.Sprites.DataUtility.GetPadding(overrideSprite);
+            border = overrideSprite.border;
         }
         else
         {
-            vector = Vector4.zero;
-            vector2 = Vector4.zero;
-            vector3 = Vector4.zero;
-            vector4 = Vector4.zero;
+            outerUV = Vector4.zero;
+            innerUV = Vector4.zero;
+            padding = Vector4.zero;
+            border = Vector4.zero;
         }
         Rect pixelAdjustedRect = GetPixelAdjustedRect();
-        vector4 = GetAdjustedBorders(vector4 / base.pixelsPerUnit, pixelAdjustedRect);
-        vector3 /= base.pixelsPerUnit;
-        float num = (vector4.z + vector4.x) / pixelAdjustedRect.width;
+        border = GetAdjustedBorders(border / pixelsPerUnit, pixelAdjustedRect);
+        padding /= pixelsPerUnit;
+        float bordersFill = (border.z + border.x) / pixelAdjustedRect.width;
         float[] x = new float[4];
         x[0] = 0f;
-        if (fillAmount < num)
+        if (fillAmount < bordersFill)
         {
             x[1] = (fillAmount / 2) * pixelAdjustedRect.width;
             x[2] = x[1];
@@ -79,34 +79,32 @@ public class childImage : Image
         }
         else
         {
-            x[1] = vector4.x;
-            x[2] = pixelAdjustedRect.width * fillAmount - vector4.z;
-            x[3] = x[2] + vector4.z;
+            x[1] = border.x;
+            x[2] = pixelAdjustedRect.width * fillAmount - border.z;
+            x[3] = x[2] + border.z;
         }
         float[] posYs = new float[] { pixelAdjustedRect.y, pixelAdjustedRect.height + pixelAdjustedRect.y };
         for (int i = 0; i < 4; i++)
         {
             x[i] += pixelAdjustedRect.x;
         }
-        float[] uvYs = new float[4];
-        uvYs[0] = vector.x;
-        if (fillAmount < num)
+        float[] uvXs = new float[4];
+        uvXs[0] = outerUV.x;
+        if (fillAmount < bordersFill)
         {
-            uvYs[1] = vector.x + (float)(fillAmount * pixelAdjustedRect.width / 2 / overrideSprite.rect.size.x) * (vector.z - vector.x);
-            uvYs[2] = vector.z + vector.x - uvYs[1];
+            uvXs[1] = outerUV.x + fillAmount * pixelAdjustedRect.width / 2 / overrideSprite.rect.size.x * (outerUV.z - outerUV.x);
+            uvXs[2] = outerUV.z + outerUV.x - uvXs[1];
         }
         else
         {
-            uvYs[1] = vector2.x;
-            uvYs[2] = vector2.z;
+            uvXs[1] = innerUV.x;
+            uvXs[2] = innerUV.z;
         }
-        uvYs[3] = vector.z;
-        float num4 = vector.w;
+        uvXs[3] = outerUV.z;
         toFill.Clear();
         for (int j = 0; j < 3; j++)
         {
-            int num5 = j + 1;
-            AddQuad(toFill, new Vector2(x[j], posYs[0]), new Vector2(x[num5], posYs[1]), color, new Vector2(uvYs[j], vector.y), new Vector2(uvYs[num5], num4));
+            AddQuad(toFill, new Vector2(x[j], posYs[0]), new Vector2(x[j + 1], posYs[1]), color, new Vector2(uvXs[j], outerUV.y), new Vector2(uvXs[j + 1], outerUV.w));
         }
     }
 }
