@@ -75,7 +75,7 @@ public class UpdateGame : MonoBehaviour
         print("检查更新!" + Time.realtimeSinceStartup);
         state = 1;
         ReadVersion();
-        CheckLagel();
+        CheckLegal();
         while (checkProcess < 1)
         {
             checkProcess += 0.1f;
@@ -115,7 +115,7 @@ public class UpdateGame : MonoBehaviour
         }
         Debug.Log("大版本:" + bootVersion + "," + codeVersion);
     }
-    void CheckLagel()
+    void CheckLegal()
     {
         System.Diagnostics.Process currPro = System.Diagnostics.Process.GetCurrentProcess();
         System.Diagnostics.Process[] pros = System.Diagnostics.Process.GetProcessesByName(currPro.ProcessName);
@@ -156,7 +156,7 @@ public class UpdateGame : MonoBehaviour
         }
         return false;
     }
-    public float steupProcess
+    public float setupProcess
     {
         get
         {
@@ -186,7 +186,7 @@ public class UpdateGame : MonoBehaviour
     {
         print("收到包!");
         ConfigSever.GameVerInfo info = JsonPack.GetData<ConfigSever.GameVerInfo>(jsondata);
-        if (pk == null || info == null || jsondata == "timeout")
+        if (pk == null || info == null || jsondata == HttpManager.timeoutTag)
         {
             if (jump != null)
             {
@@ -305,15 +305,15 @@ public class UpdateGame : MonoBehaviour
                 return;
             }
 
-            string gamedown = GetDllDownPath(netVersion.Vers[2].ver);
-            bool gameisExist = false;
+            string dlldown = GetDllDownPath(netVersion.Vers[2].ver);
+            bool dllisExist = false;
             try
             {
-                if (File.Exists(gamedown))
+                if (File.Exists(dlldown))
                 {
                     string dllpath = GetDllPath(System.Diagnostics.Process.GetCurrentProcess());
-                    File.Move(gamedown, dllpath, true);
-                    gameisExist = true;
+                    File.Move(dlldown, dllpath, true);
+                    dllisExist = true;
                 }
             }
             catch (Exception ex)
@@ -322,7 +322,7 @@ public class UpdateGame : MonoBehaviour
                 jump("exeNotError", "操作失败，请关闭多余程序后再试!", "确定", null);
                 return;
             }
-            if (gameisExist)
+            if (dllisExist)
             {
                 Debug.Log("已更新完成dll");
                 StartCoroutine(StartGame());
@@ -496,7 +496,6 @@ public class UpdateGame : MonoBehaviour
     void SaveVersion(int style,string ver)
     {
         string[] savever = new string[] { bootVersion, gameVersion, dllVersion };
-        int count = savever.Length;
         savever[style] = ver;
         using (FileStream verPath = new FileStream(gameVer, FileMode.Create, FileAccess.Write))
         {

@@ -18,7 +18,7 @@ public class bootScene : MonoBehaviour
     public Text[] verText;
     private System.IO.StreamWriter sw;
     public object[] obj;
-    private string po = ".";
+    private string dots = ".";
     string logPath = UpdateGame.currpath + "/bootLog.txt";
     void Awake()
     {
@@ -55,10 +55,10 @@ public class bootScene : MonoBehaviour
         while (true)
         {
             yield return new WaitForSeconds(1);
-            po += ".";
-            if (po.Length > 3)
+            dots += ".";
+            if (dots.Length > 3)
             {
-                po = ".";
+                dots = ".";
             }
         }
     }
@@ -149,7 +149,7 @@ public class bootScene : MonoBehaviour
                 {
                     speedTxt.text = string.Empty;
                     downSize.text = string.Empty;
-                    stateContext.text = "正在检测更新" + po;
+                    stateContext.text = "正在检测更新" + dots;
                     Debug.Log("检测更新:" + ug.checkProcess);
                     Process.fillAmount = ug.checkProcess;
                 }
@@ -159,7 +159,7 @@ public class bootScene : MonoBehaviour
                 {
                     speedTxt.text = ug.dld.ToString("speed");
                     downSize.text = ug.dld.ToString("nowSize") + "/" + ug.dld.ToString("maxSize");
-                    stateContext.text = "正在下载更新" + po;
+                    stateContext.text = "正在下载更新" + dots;
                     Debug.Log("下载:" + ug.dld.nowProcess);
                     Process.fillAmount = (float)ug.dld.nowProcess;
                 }
@@ -168,7 +168,7 @@ public class bootScene : MonoBehaviour
                 {
                     Debug.Log("重启");
                     speedTxt.text = "0B";
-                    stateContext.text = "正在重新启动" + po;
+                    stateContext.text = "正在重新启动" + dots;
                     Process.fillAmount = ug.reStartProcess;
 
                 }
@@ -178,14 +178,14 @@ public class bootScene : MonoBehaviour
                 {
                     speedTxt.text = string.Empty;
                     downSize.text = string.Empty;
-                    stateContext.text = "正在解压安装" + po;
-                    Debug.Log("安装进度:" + ug.steupProcess);
-                    Process.fillAmount = ug.steupProcess;
+                    stateContext.text = "正在解压安装" + dots;
+                    Debug.Log("安装进度:" + ug.setupProcess);
+                    Process.fillAmount = ug.setupProcess;
                 }
                 break;
             case 6:
                 {
-                    stateContext.text = "正在启动游戏" + po;
+                    stateContext.text = "正在启动游戏" + dots;
                 }
                 break;
         }
