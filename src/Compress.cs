@@ -12,7 +12,7 @@ using System.Runtime.Serialization;
 public class Compress 
 {
     private static byte [] dataBuffer = new byte[16*1024*1024];
-    static MemoryStream nffs = new MemoryStream();//用于操作
+    static MemoryStream compressedData = new MemoryStream();//用于操作
     /// <summary>
     /// 压缩
     /// </summary>
@@ -64,15 +64,15 @@ public class Compress
     /// <param name="startIdx">写入的位置</param>
     private static void CompressTo(FileStream fs,Stream source,ref Int64 startIdx)
     {
-        nffs.SetLength(0);
-        CompressTo(source, nffs);
-        Int64 tmpIdx = nffs.Length;
+        compressedData.SetLength(0);
+        CompressTo(source, compressedData);
+        Int64 tmpIdx = compressedData.Length;
         var bts = BitConverter.GetBytes(tmpIdx);
         fs.Write(bts,0,bts.Length);
         startIdx += bts.Length;
         bts = new byte[tmpIdx];
-        nffs.Position = 0;
-        nffs.Read(bts, 0, bts.Length);
+        compressedData.Position = 0;
+        compressedData.Read(bts, 0, bts.Length);
         fs.Write(bts, 0, bts.Length);
         startIdx += tmpIdx;
     }
@@ -174,11 +174,11 @@ public class Compress
         byte[] bts = new byte[count];
         fs.Read(bts, 0, (int)count);
         //防止读取前面数据造成影响
-        nffs.SetLength(0);
-        nffs.Position = 0;
-        nffs.Write(bts, 0, (int)count);
+        compressedData.SetLength(0);
+        compressedData.Position = 0;
+        compressedData.Write(bts, 0, (int)count);
         yield return null;
-        DecompressTo(nffs, source);
+        DecompressTo(compressedData, source);
     }
     static IEnumerator Read(string rootPath, FileStream fs, FileTree ft) 
     {

@@ -27,12 +27,12 @@ public class FileTree
         {
             fileName[i] = finfo[i].Name;
         }
-        var dfindo = dinfo.GetDirectories();
-        cnt = dfindo.Length;
-        tree = new FileTree[dfindo.Length];
+        var subDirs = dinfo.GetDirectories();
+        cnt = subDirs.Length;
+        tree = new FileTree[subDirs.Length];
         for (int i = 0; i < cnt; i++)
         {
-            tree[i] = new FileTree(dfindo[i],FullName);
+            tree[i] = new FileTree(subDirs[i],FullName);
         }
     }
 }

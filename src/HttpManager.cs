@@ -156,7 +156,7 @@ public sealed class HttpManager
             yield return request.Send();
             Debug.LogError("发送数据结束"+ request.url);
             Debug.LogError("发送数据结束"+ request.GetRequestHeader(""));
-            string error = (string)request.error;
+            string error = request.error;
             Debug.LogError("发送数据结束:" + error);
             if (!string.IsNullOrEmpty(error))
             {
