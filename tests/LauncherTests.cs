@@ -16,7 +16,7 @@ public class LauncherTests
     const string Check = "POST http://321.api.example/HttpManager/Controller?command=AssemblComand (1024 bytes) -> 200";
 
     [Fact]
-    public void J1_J7_AllCurrent_DeletesOldResourcesAndStartsGame()
+    public void AllCurrent_DeletesOldResourcesAndStartsGame()
     {
         using (Install i = new Install("1.0009", "1.0", "1"))
         {
@@ -35,7 +35,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J2_AnswerThatIsNotVersionJson_RetryAsksAgain_CancelQuits()
+    public void AnswerThatIsNotVersionJson_RetryAsksAgain_CancelQuits()
     {
         using (Install i = new Install(null, null, null))
         {
@@ -49,7 +49,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J2_NoAnswer_ShowsNetworkFault()
+    public void NoAnswer_ShowsNetworkFault()
     {
         using (Install i = new Install(null, null, null))
         {
@@ -60,7 +60,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J3_MajorVersionDiffers_SendsToPortalDownload()
+    public void MajorVersionDiffers_SendsToPortalDownload()
     {
         using (Install i = new Install("2.0000", "1.0", "0"))
         {
@@ -73,7 +73,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J4_MinorVersionDiffers_DownloadsSetupFromFirstMirrorThatAnswers()
+    public void MinorVersionDiffers_DownloadsSetupFromFirstMirrorThatAnswers()
     {
         using (Install i = new Install("1.0010", "1.0", "0"))
         {
@@ -87,7 +87,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J4_InstallerAlreadyInUpdateFolder_IsStartedWithoutDownload()
+    public void InstallerAlreadyInUpdateFolder_IsStartedWithoutDownload()
     {
         using (Install i = new Install("1.0010", "1.0", "0"))
         {
@@ -101,7 +101,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J5_GameUpdate_DownloadsUnpacksAndStartsGame()
+    public void GameUpdate_DownloadsUnpacksAndStartsGame()
     {
         using (Install i = new Install("1.0009", "1.1", "0"))
         {
@@ -123,7 +123,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J6_ScriptsDllUpdate_SavesDllAndStartsLauncherAgain()
+    public void ScriptsDllUpdate_SavesDllAndStartsLauncherAgain()
     {
         using (Install i = new Install("1.0009", "1.0", "2"))
         {
@@ -140,7 +140,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J6_DllAlreadyInUpdateFolder_ReplacesScriptsDllAndStartsGame()
+    public void DllAlreadyInUpdateFolder_ReplacesScriptsDllAndStartsGame()
     {
         using (Install i = new Install("1.0009", "1.0", "2"))
         {
@@ -154,7 +154,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J8_GameRunning_AsksToCloseIt_RetryChecksAgain()
+    public void GameRunning_AsksToCloseIt_RetryChecksAgain()
     {
         using (Install i = new Install("1.0009", "1.1", "0"))
         {
@@ -180,7 +180,7 @@ public class LauncherTests
     [Theory]
     [InlineData("1.1", "0", "game.tmp", "game.tmp.tmp")]
     [InlineData("1.0", "2", "Assembly-CSharp.dll", "hjha888_Data/Managed/Assembly-CSharp.dll.tmp")]
-    public void J9_FileThatCannotBeSaved_ShowsSaveFailed_ExitQuits(string game, string dll, string download, string blocked)
+    public void FileThatCannotBeSaved_ShowsSaveFailed_ExitQuits(string game, string dll, string download, string blocked)
     {
         using (Install i = new Install("1.0009", game, dll))
         {
@@ -196,7 +196,7 @@ public class LauncherTests
     }
 
     [Fact]
-    public void J10_PortalLinkOpensPayPage()
+    public void PortalLinkOpensPayPage()
     {
         using (Install i = new Install(null, null, null))
         {

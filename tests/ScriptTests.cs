@@ -22,7 +22,7 @@ using Xunit;
 public class ScriptTests
 {
     [Fact]
-    public void J11_PackedFolderUnpacksElsewhere()
+    public void PackedFolderUnpacksElsewhere()
     {
         string root = NewFolder();
         string folder = Path.Combine(root, "game", "game"); // its name stands in its path again
@@ -41,7 +41,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void J11_PackageOfAnotherTypeOrLeavingTheFolderIsRefused()
+    public void PackageOfAnotherTypeOrLeavingTheFolderIsRefused()
     {
         string root = NewFolder();
         string install = Path.Combine(root, "install");
@@ -61,7 +61,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void J12_SlicedBarFillsItsSpriteToFillAmount()
+    public void SlicedBarFillsItsSpriteToFillAmount()
     {
         Sprite sprite = new Sprite(new Vector2(64, 32), new Rect(0, 0, 64, 32), new Vector4(10, 0, 14, 0));
         childImage bar = new childImage { type = Image.Type.Sliced, sprite = sprite, rect = new Rect(0, 0, 200, 20) };
@@ -86,14 +86,14 @@ public class ScriptTests
     }
 
     [Fact]
-    public void J13_HexConvertsBothWays()
+    public void HexConvertsBothWays()
     {
         Assert.Equal("00FF1A", HttpManager.ByteToHex(new byte[] { 0, 255, 26 }));
         Assert.Equal(new byte[] { 0, 255, 26 }, HttpManager.HexToByte("00 ff1A"));
     }
 
     [Fact]
-    public void J13_SendPackSendsPayloadAfterHeader_AndSendsATimedOutRequestThreeTimesMore()
+    public void SendPackSendsPayloadAfterHeader_AndSendsATimedOutRequestThreeTimesMore()
     {
         WebProxy proxy = new WebProxy(); // the setting that points the code's URL at this machine
         HttpClient.DefaultProxy = proxy;
@@ -131,7 +131,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void J14_VersionFoundById_CloneCopiesDeeply()
+    public void VersionFoundById_CloneCopiesDeeply()
     {
         GameVerInfo info = new GameVerInfo();
         info.Vers.Add(new GameVersionInfo { id = 1, ver = "1.0", downLoadPath = { "http://a.example/1" } });
